@@ -49,18 +49,18 @@ namespace SigWeb_Cert_Updater
             return File.Exists(binding) ? File.ReadAllText(binding) : null;
         }
 
-        private Boolean Reserved(int port)
+        private Boolean Reserved(String url)
         {
-            String scheme = port == 47289 ? "http" : "https";
-            return File.Exists(Path.Combine(state, "urlacl", scheme + ":%2F%2F+:" + port + "%2FSigWeb%2F"));
+            return File.Exists(Path.Combine(state, "urlacl", url.Replace("/", "%2F")));
         }
 
         private void AssertBound()
         {
-            Assert.Contains(certHash, Binding());
-            Assert.Contains(appId, Binding());
-            Assert.True(Reserved(47289));
-            Assert.True(Reserved(47290));
+            String binding = Binding();
+            Assert.Contains(certHash, binding);
+            Assert.Contains(appId, binding);
+            Assert.True(Reserved("http://+:47289/SigWeb/"));
+            Assert.True(Reserved("https://+:47290/SigWeb/"));
         }
 
         [Fact]
@@ -82,8 +82,8 @@ namespace SigWeb_Cert_Updater
 
             Assert.Equal(ActionResult.Success, CustomActions.DeleteCert(session));
             Assert.Null(Binding());
-            Assert.False(Reserved(47289));
-            Assert.False(Reserved(47290));
+            Assert.False(Reserved("http://+:47289/SigWeb/"));
+            Assert.False(Reserved("https://+:47290/SigWeb/"));
             Assert.Equal("Stopped", File.ReadAllText(service).Trim());
         }
 
