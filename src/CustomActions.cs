@@ -65,17 +65,19 @@ namespace SigWeb_Cert_Updater
                                                   "certutil -delstore " + newCertStoreName + " " + newCertThumbprint + "; " +
                                                   "certutil -delstore -user " + newCertStoreName + " " + newCertThumbprint + "; }; " +
                                                   "certutil -f -p " + topazCertPassword + " -importpfx \"$certPfxPath\";" +
+                                                  "$isCertAdded = $LASTEXITCODE -eq 0; " +
                                                   "netsh http delete urlacl url=http://+:47289/SigWeb/; " +
                                                   "netsh http delete urlacl url=https://+:47290/SigWeb/; " +
                                                   "netsh http delete sslcert ipport=0.0.0.0:47290; " +
                                                   "netsh http add urlacl url=http://+:47289/SigWeb/ user=everyone; " +
                                                   "netsh http add urlacl url=https://+:47290/SigWeb/ user=everyone; " +
                                                   "netsh http add sslcert ipport=0.0.0.0:47290 certhash=" + newCertThumbprint + " appid='{" + appId + "}'  certstorename=" + newCertStoreName + "; " +
+                                                  "$isCertAdded = $isCertAdded -and $LASTEXITCODE -eq 0; " +
                                                   "If (Get-Service $serviceName -ErrorAction SilentlyContinue) { " +
                                                   "net start $serviceName; };");
 
-            // Only objects from the output stream are logged. The action returns Success whatever
-            // the script's commands report.
+            // Output and errors are logged. The action fails when the PFX import or the sslcert
+            // binding failed.
             foreach (PSObject psObject in powerShellInstance.Invoke())
             {
                 if (psObject != null)
@@ -83,10 +85,15 @@ namespace SigWeb_Cert_Updater
                     session.Log(psObject.ToString());
                 }
             }
+            foreach (ErrorRecord errorRecord in powerShellInstance.Streams.Error)
+            {
+                session.Log(errorRecord.ToString());
+            }
+            Boolean isCertAdded = true.Equals(runSpace.SessionStateProxy.GetVariable("isCertAdded"));
             // Closing the runspace releases the PowerShell session before the action returns.
             runSpace.Close();
             session.Log("End AddCert");
-            return ActionResult.Success;
+            return isCertAdded ? ActionResult.Success : ActionResult.Failure;
         }
 
         [CustomAction]

@@ -12,7 +12,8 @@ namespace Microsoft.Deployment.WindowsInstaller
 
     public enum ActionResult
     {
-        Success
+        Success,
+        Failure
     }
 
     public class Session
