@@ -16,8 +16,8 @@ namespace SigWeb_Cert_Updater
             session.Log("Begin AddCert");
             // Deferred custom actions can read only CustomActionData, so the installer must pass
             // the PFX file path through that property.
-            string pfxAddress = session["CustomActionData"];
-            session.Log("Pfx Address: " + pfxAddress);
+            string certPfxPath = session["CustomActionData"];
+            session.Log("Pfx Address: " + certPfxPath);
             String serviceName = "Topaz SigWeb Tablet Service";
 
             /** PowerShell Variables **/
@@ -32,7 +32,6 @@ namespace SigWeb_Cert_Updater
             // The sslcert binding refers to the certificate by this hash.
             String newCertThumbprint = "5871bc84d08de430c94fc7069bad02298abf5191";
 
-            String certPfxPath = pfxAddress;
             // This app id must equal the one in DeleteCert. Uninstall removes the binding only
             // when both the hash and this id match.
             String appId = "ea241d14-6f14-4d74-96c6-21e8e7a0f871";
